@@ -87,9 +87,7 @@ namespace INIParser
                     continue;
                 // comment?
                 Span<char> current = line.ToCharArray();
-                // Only leading whitespace triggers a trim; a line with trailing spaces after "]"
-                // but no leading space fails the section test below and is read as a key line.
-                if (char.IsWhiteSpace(current[0]))
+                if (char.IsWhiteSpace(current[0]) || char.IsWhiteSpace(current[current.Length - 1]))
                 {
                     // trim whitespace
                     current = current.Trim();
