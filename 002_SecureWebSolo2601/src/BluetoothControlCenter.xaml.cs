@@ -217,7 +217,7 @@ namespace Secure_Web_Solo_26._01
                 var di = await DeviceInformation.CreateFromIdAsync(item.Id);
                 if (di == null) return;
 
-                var result = await di.Pairing.PairAsync(DevicePairingProtectionLevel.Default);
+                var result = await PairDeviceAsync(di);
 
                 // Rebuilding the list under the current filter makes a newly paired device
                 // disappear while paired devices are hidden.

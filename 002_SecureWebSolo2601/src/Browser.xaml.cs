@@ -14,14 +14,13 @@ namespace Secure_Web_Solo_26._01
         private string swsIni = SwsPaths.SwsIniPath;
 
         /// <summary>
-        /// InitializeWebView returns at its first await, so Navigate sets Source before the
-        /// environment and settings below are applied.
+        /// InitializeWebView navigates only after the environment and settings below are applied.
         /// </summary>
         public Browser()
         {
             InitializeComponent();
+            new LogoService().TryApplyLogoFromIniFile(swsIni, img_logo);
             InitializeWebView();
-            Navigate();
         }
 
         private async void InitializeWebView()
@@ -63,6 +62,22 @@ namespace Secure_Web_Solo_26._01
             webview_browser.CoreWebView2.Settings.IsScriptEnabled = true;
             // Zoom stays available even though shortcut keys are off.
             webview_browser.CoreWebView2.Settings.IsZoomControlEnabled = true;
+
+            Navigate();
+        }
+
+        private void btnAudio_Click(object sender, RoutedEventArgs e)
+        {
+            var window = new AudioControlCenter { Owner = this };
+            window.SetTopRightPosition();
+            window.Show();
+        }
+
+        private void btnBluetooth_Click(object sender, RoutedEventArgs e)
+        {
+            var window = new BluetoothControlCenter { Owner = this };
+            window.SetTopRightPosition();
+            window.Show();
         }
 
         /// <summary>
@@ -94,7 +109,7 @@ namespace Secure_Web_Solo_26._01
         /// <summary>
         /// Reads [URL] Workplace from the INI on each call. The value must be an absolute URI,
         /// because a relative one makes the Uri constructor throw. Nothing here catches that, so
-        /// the window constructor fails.
+        /// InitializeWebView fails.
         /// </summary>
         private void Navigate()
         {

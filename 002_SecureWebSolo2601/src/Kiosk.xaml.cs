@@ -16,14 +16,13 @@ namespace Secure_Web_Solo_26._01
         private string swsIni = SwsPaths.SwsIniPath;
 
         /// <summary>
-        /// InitializeWebView yields at its first await, so Navigate sets Source before the
-        /// environment and settings are applied.
+        /// InitializeWebView navigates only after the environment and settings are applied.
         /// </summary>
         public Kiosk()
         {
             InitializeComponent();
+            new LogoService().TryApplyLogoFromIniFile(swsIni, img_logo);
             InitializeWebView();
-            Navigate();
 
             // Initialisiere den Timer
             maximizeTimer = new DispatcherTimer();
@@ -74,6 +73,22 @@ namespace Secure_Web_Solo_26._01
             webview_browser.CoreWebView2.Settings.IsWebMessageEnabled = false;
             webview_browser.CoreWebView2.Settings.IsScriptEnabled = true;
             webview_browser.CoreWebView2.Settings.IsZoomControlEnabled = true;
+
+            Navigate();
+        }
+
+        private void btnAudio_Click(object sender, RoutedEventArgs e)
+        {
+            var window = new AudioControlCenter { Owner = this };
+            window.SetTopRightPosition();
+            window.Show();
+        }
+
+        private void btnBluetooth_Click(object sender, RoutedEventArgs e)
+        {
+            var window = new BluetoothControlCenter { Owner = this };
+            window.SetTopRightPosition();
+            window.Show();
         }
 
         /// <summary>
@@ -115,7 +130,7 @@ namespace Secure_Web_Solo_26._01
 
         /// <summary>
         /// Needs [URL] Workplace in the INI as an absolute URI. A missing file or a relative URL
-        /// throws out of the Kiosk constructor.
+        /// throws out of InitializeWebView.
         /// </summary>
         private void Navigate()
         {
