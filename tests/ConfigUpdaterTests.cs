@@ -14,7 +14,8 @@ public class ConfigUpdaterTests : IDisposable
     private const string LocalIni = "[Settings]\nMode=Browser\nLanguage=EN\nLocalOnly=keep\n[URL]\nWorkplace=https://old.example/\n";
 
     private static readonly string BaseDir = Path.GetDirectoryName(SwsPaths.SwsIniPath)!;
-    private readonly bool _createdBaseDir = !Directory.Exists(BaseDir);
+    // The outermost folder of BaseDir that the tests create; it is removed whole afterwards.
+    private readonly string? _createdDir = new[] { Path.GetDirectoryName(BaseDir)!, BaseDir }.FirstOrDefault(dir => !Directory.Exists(dir));
     private readonly string _served = Directory.CreateTempSubdirectory().FullName;
     private readonly string _configUrl = $"http://127.0.0.1:{FreePort()}/config/";
     private readonly ConfigServer _server;
@@ -33,8 +34,8 @@ public class ConfigUpdaterTests : IDisposable
     {
         _server.Dispose();
         Directory.Delete(_served, true);
-        if (_createdBaseDir)
-            Directory.Delete(BaseDir, true);
+        if (_createdDir != null)
+            Directory.Delete(_createdDir, true);
         else
             foreach (var file in new[] { SwsPaths.SwsIniPath, SwsPaths.SwsIniPath + ".bak", SwsPaths.SwsServerIniPath, SwsPaths.EtagPath, SwsPaths.UpdaterTracePath })
                 File.Delete(file);
