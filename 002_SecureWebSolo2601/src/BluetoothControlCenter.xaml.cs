@@ -91,17 +91,19 @@ namespace Secure_Web_Solo_26._01
                 "System.Devices.Aep.IsConnected"
             };
 
-            _watcher = DeviceInformation.CreateWatcher(
+            var watcher = _watcher = DeviceInformation.CreateWatcher(
                 aqs,
                 requestedProperties,
                 DeviceInformationKind.AssociationEndpoint);
 
             // Watcher events arrive off the UI thread, so every handler marshals through the
-            // Dispatcher before touching Devices or controls, which belong to the UI thread.
+            // Dispatcher before touching Devices or controls, which belong to the UI thread. Events
+            // still queued from a replaced watcher are dropped there.
             _watcher.Added += async (_, di) =>
             {
                 await Dispatcher.InvokeAsync(() =>
                 {
+                    if (watcher != _watcher) return;
                     var item = new BtDeviceItem(di);
 
                     // Respect toggle state if it changed since discovery started
@@ -121,6 +123,7 @@ namespace Secure_Web_Solo_26._01
             {
                 await Dispatcher.InvokeAsync(() =>
                 {
+                    if (watcher != _watcher) return;
                     var existing = Devices.FirstOrDefault(x => x.Id == update.Id);
                     // An update never adds an item; updates for devices filtered out on arrival
                     // are ignored.
@@ -146,6 +149,7 @@ namespace Secure_Web_Solo_26._01
             {
                 await Dispatcher.InvokeAsync(() =>
                 {
+                    if (watcher != _watcher) return;
                     var existing = Devices.FirstOrDefault(x => x.Id == update.Id);
                     if (existing != null) Devices.Remove(existing);
                     UpdateButtons();
@@ -156,6 +160,7 @@ namespace Secure_Web_Solo_26._01
             {
                 await Dispatcher.InvokeAsync(() =>
                 {
+                    if (watcher != _watcher) return;
                     // Sort by name
                     var sorted = Devices.OrderBy(d => d.Name).ToList();
                     // The same collection is refilled rather than replaced, so the ItemsSource
@@ -218,6 +223,8 @@ namespace Secure_Web_Solo_26._01
                 if (di == null) return;
 
                 var result = await PairDeviceAsync(di);
+
+                ShowMessage("Bluetooth", $"Pair result: {result.Status}");
 
                 // Rebuilding the list under the current filter makes a newly paired device
                 // disappear while paired devices are hidden.

@@ -45,9 +45,15 @@ namespace Secure_Web_Solo_26._01
             Close();
         }
 
-        public static bool Show(string header, string message, Window owner = null, string language = "EN")
+        public static bool Show(string header, string message, Window owner = null, string language = null)
         {
             var messageBox = new CustomMessageBoxYesNo(header, message);
+            if (language != null)
+            {
+                var labels = GetYesNoLabels(language);
+                messageBox.btn_cmb_yes.Content = labels.yes;
+                messageBox.btn_cmb_no.Content = labels.no;
+            }
             // Prefer explicit owner; else parent to active MainWindow when available
             Window ownerWindow = owner ?? Application.Current?.MainWindow;
             if (ownerWindow != null && ownerWindow != messageBox && ownerWindow.IsVisible)
