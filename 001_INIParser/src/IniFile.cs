@@ -72,7 +72,7 @@ namespace INIParser
             ParseText(lines);
         }
 
-        private void ParseText(IEnumerable<string> strings)
+        private void ParseText(IEnumerable<string> lines)
         {
             // Each load replaces all earlier data and drops the cached section list so Sections is
             // rebuilt.
@@ -81,7 +81,7 @@ namespace INIParser
             // The current section.
             Dictionary<string, string>? section = null;
 
-            foreach (string line in strings)
+            foreach (string line in lines)
             {
                 if (string.IsNullOrWhiteSpace(line))
                     continue;
@@ -99,7 +99,7 @@ namespace INIParser
                 if (current[0] == '[' && current[current.Length - 1] == ']')
                 {
                     // new section
-                    string sectionName = current.Slice(1, current.Length - 1 - 1).ToString();
+                    string sectionName = current.Slice(1, current.Length - 2).ToString();
                     // A repeated header reopens the existing section, so its keys merge and later
                     // values overwrite earlier ones.
                     if (!_data.ContainsKey(sectionName))
@@ -119,12 +119,12 @@ namespace INIParser
                 string[] parts = current.ToString().Split('=', 2);
                 if (parts.Length == 2)
                 {
-                    string value = Trim(parts[0]);
+                    string key = Trim(parts[0]);
                     // Duplicate keys in a section keep the last value.
-                    if (section.ContainsKey(value))
-                        section[value] = Trim(parts[1]);
+                    if (section.ContainsKey(key))
+                        section[key] = Trim(parts[1]);
                     else
-                        section.Add(value, Trim(parts[1]));
+                        section.Add(key, Trim(parts[1]));
                 }
             }
         }
