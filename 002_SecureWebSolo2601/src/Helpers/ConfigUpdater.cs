@@ -55,13 +55,13 @@ namespace Secure_Web_Solo_26._01.Helpers
             // Read server config
 
             var swsServerIni = new FileIniDataParser().ReadFile(SwsPaths.SwsServerIniPath);
-            var configUrl = ((swsServerIni["Server"]["ConfigUrl"] ?? "")).Trim();
-            var tenant = ((swsServerIni["Server"]["Tenant"] ?? "")).Trim();
-            var group = ((swsServerIni["Server"]["Group"] ?? "")).Trim();
-            var token = ((swsServerIni["Server"]["Token"] ?? "")).Trim();
+            var configUrl = (swsServerIni["Server"]["ConfigUrl"] ?? "").Trim();
+            var tenant = (swsServerIni["Server"]["Tenant"] ?? "").Trim();
+            var group = (swsServerIni["Server"]["Group"] ?? "").Trim();
+            var token = (swsServerIni["Server"]["Token"] ?? "").Trim();
             // A missing TimeoutSeconds becomes "10". Non-numeric, zero or negative values also
             // fall back to 10 below.
-            var timeoutRaw = ((swsServerIni["Server"]["TimeoutSeconds"] ?? "10")).Trim();
+            var timeoutRaw = (swsServerIni["Server"]["TimeoutSeconds"] ?? "10").Trim();
 
 
             // All four values are required. The values were trimmed above, so a whitespace-only
@@ -145,13 +145,13 @@ namespace Secure_Web_Solo_26._01.Helpers
 
             // ---- Validate ----
             // Parse the server response; reject invalid INI.
-            var server = new IniDataParser();
+            var serverParser = new IniDataParser();
             // The body is parsed before the local file is read, so an unparseable response never
             // alters sws.ini.
-            IniData sd;
+            IniData serverData;
             try
             {
-                sd = server.Parse(body);
+                serverData = serverParser.Parse(body);
             }
             catch (Exception ex)
             {
@@ -184,36 +184,34 @@ namespace Secure_Web_Solo_26._01.Helpers
             var changedKeys = 0;
 
             // 1) Apply restart-critical keys ONLY if value changed (client timing -> restart)
-            foreach (var rk in RestartCriticalKeys)
+            foreach (var (section, key) in RestartCriticalKeys)
             {
-                var section = rk.Item1;
-                var key = rk.Item2;
-
-                if (sd.Sections.ContainsSection(section) &&
-                 sd[section].ContainsKey(key))
+                if (serverData.Sections.ContainsSection(section) &&
+                 serverData[section].ContainsKey(key))
                 {
-                    // a is null when the local section or key is missing. Null never equals b,
-                    // even when b is "", so a missing key always means a restart.
-                    var a = local[section]?[key];
-                    var b = sd[section][key] ?? "";
+                    // localValue is null when the local section or key is missing. Null never
+                    // equals serverValue, even when that is "", so a missing key always means a
+                    // restart.
+                    var localValue = local[section]?[key];
+                    var serverValue = serverData[section][key] ?? "";
 
                     // Only keys present in the server file are compared. A key absent on the
                     // server is left locally as it is.
-                    if (!string.Equals(a, b, StringComparison.Ordinal))
+                    if (!string.Equals(localValue, serverValue, StringComparison.Ordinal))
                     {
-                        restartReasons.Add($"{section}:{key} {a} -> {b}");
+                        restartReasons.Add($"{section}:{key} {localValue} -> {serverValue}");
 
                         // Update value only if it changed
                         if (!local.Sections.ContainsSection(section))
                             local.Sections.AddSection(section);
 
-                        local[section][key] = b;
+                        local[section][key] = serverValue;
                         changedKeys++;
                     }
                 }
             }
             // 2) Apply managed content sections (policy) + track changes for live vs restart
-            foreach (var section in sd.Sections)
+            foreach (var section in serverData.Sections)
             {
                 // Server sections not in ManagedSections are dropped without logging.
                 if (!ManagedSections.Contains(section.SectionName))
@@ -233,12 +231,12 @@ namespace Secure_Web_Solo_26._01.Helpers
 					// Ensure restart-critical keys are never applied from managed sections
 
 					if (RestartCriticalKeys.Any(rk =>
- rk.Item1.Equals(section.SectionName, StringComparison.OrdinalIgnoreCase) &&
- rk.Item2.Equals(key, StringComparison.OrdinalIgnoreCase)))
+ rk.Section.Equals(section.SectionName, StringComparison.OrdinalIgnoreCase) &&
+ rk.Key.Equals(key, StringComparison.OrdinalIgnoreCase)))
  continue;
 
  // A null value becomes empty, so "Key=" from the server blanks the local value.
- var newVal = (kd.Value ?? "");
+ var newVal = kd.Value ?? "";
  // Keys that exist only locally are never removed. The merge only adds or overwrites.
  var oldVal = local[section.SectionName][key];
 
