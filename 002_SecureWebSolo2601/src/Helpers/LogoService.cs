@@ -13,7 +13,7 @@ namespace Secure_Web_Solo_26._01.Helpers
     /// </summary>
     internal class LogoService
     {
-        private static readonly string Root = SwsPaths.RootIniPath;
+        private static readonly string Root = SwsPaths.RootPath;
 
         // Assets live in the "assets" folder under BasePath
         private static readonly string AssetsRoot =

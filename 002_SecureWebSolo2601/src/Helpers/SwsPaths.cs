@@ -17,10 +17,9 @@ namespace Secure_Web_Solo_26._01.Helpers
             );
 
         /// <summary>
-        /// Despite the name, this is the base folder, not an ini file. LogoService puts assets
-        /// under it.
+        /// The base folder. LogoService puts assets under it.
         /// </summary>
-        public static readonly string RootIniPath = BasePath;
+        public static readonly string RootPath = BasePath;
 
         // Files
         public static readonly string SwsIniPath = Path.Combine(BasePath, "sws.ini");
