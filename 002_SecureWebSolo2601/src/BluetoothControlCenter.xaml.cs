@@ -31,11 +31,8 @@ namespace Secure_Web_Solo_26._01
             double workWidth = SystemParameters.WorkArea.Width;
             double workTop = SystemParameters.WorkArea.Top;
             // With a work area 1920 wide and the 420-wide window, Left = 1920 - 420 - 180 = 1320.
-            double screenX = workWidth - this.Width - 180;
-            double screenY = workTop + 52;
-
-            this.Left = screenX;
-            this.Top = screenY;
+            this.Left = workWidth - this.Width - 180;
+            this.Top = workTop + 52;
         }
 
         private string BuildAqs()

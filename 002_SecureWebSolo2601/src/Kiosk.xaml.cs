@@ -55,7 +55,7 @@ namespace Secure_Web_Solo_26._01
             // CoreWebView2 is null until this await completes, and the handler and settings below
             // need it.
             await webview_browser.EnsureCoreWebView2Async(environment);
-            webview_browser.CoreWebView2.NewWindowRequested += CoreWebView2_NewWindowRequested1;
+            webview_browser.CoreWebView2.NewWindowRequested += CoreWebView2_NewWindowRequested;
 
             // Deaktiviert das Rechtsklick-Kontextmenü
             webview_browser.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
@@ -95,7 +95,7 @@ namespace Secure_Web_Solo_26._01
         /// Handled = true prevents a second window, and the popup's target replaces the current
         /// page here.
         /// </summary>
-        private void CoreWebView2_NewWindowRequested1(object sender, CoreWebView2NewWindowRequestedEventArgs e)
+        private void CoreWebView2_NewWindowRequested(object sender, CoreWebView2NewWindowRequestedEventArgs e)
         {
             // Verhindere die Standardbehandlung, die ein neues Fenster öffnen würde
             e.Handled = true;
@@ -134,20 +134,17 @@ namespace Secure_Web_Solo_26._01
         /// </summary>
         private void Navigate()
         {
-            string iniFilePath = swsIni;
-
             // Create an instance of FileIniDataParser
             var parser = new FileIniDataParser();
 
             // Parse the INI file
-            var iniData = parser.ReadFile(iniFilePath);
+            var iniData = parser.ReadFile(swsIni);
 
             // Access the URL section
             URL = iniData["URL"]["Workplace"];
 
             // Navigate to the URL in the WebView
-            Uri uri = new(URL);
-            webview_browser.Source = uri;
+            webview_browser.Source = new Uri(URL);
         }
 
         /// <summary>
