@@ -1,20 +1,7 @@
-using System.Diagnostics; // Import for diagnostics
-using System.IO; // Import for file operations
-using System.IO.Compression; // Import for file compression and decompression
-using System.Net.NetworkInformation; // Import for network interface operations
-using System.Reflection; // Import for reflection, allowing dynamic type inspection and instantiation
-using System.Runtime.InteropServices; // Import for interop services, such as Win32 API
-using System.Security.Principal; // Import for security principal functionality
-using System.Text; // Import for character encoding conversion
-using System.Windows; // Import for Windows application framework
-using System.Windows.Automation; // Import for accessibility properties
-using System.Windows.Controls; // Import for UI controls
-using System.Xml; // Import for XML handling
+using System.Windows;
+using System.Windows.Automation;
 using Secure_Web_Solo_26._01.Helpers;
 using Secure_Web_Solo_26._01.Wnd;
-using Application = System.Windows.Application;
-using MessageBox = System.Windows.MessageBox;
-using TextBox = System.Windows.Controls.TextBox;
 
 namespace Secure_Web_Solo_26._01;
 
@@ -37,7 +24,7 @@ public partial class AudioControlCenter : Window
         try
         {
             var parser = new IniParser.FileIniDataParser();
-            var iniData = parser.ReadFile(Secure_Web_Solo_26._01.Helpers.SwsPaths.SwsIniPath);
+            var iniData = parser.ReadFile(SwsPaths.SwsIniPath);
             // Any failure reading the file falls back to "EN". A null or blank value is also
             // mapped to English by the lookup methods.
             language = iniData["Settings"]["Language"];
